@@ -68,12 +68,13 @@ namespace ZalsaTix.Stubs {
         }
 
         XElement Call(string body) {
+            string[] pairs = body.Split('&');
             var form = new Dictionary<string, string>();
-            foreach (string pair in body.Split('&')) {
+            foreach (string pair in pairs) {
                 string[] parts = pair.Split('=', 2);
                 form[parts[0]] = parts.Length > 1 ? parts[1] : "";
             }
-            string signed = string.Concat(body.Split('&').Where(p => !p.StartsWith("sig="))
+            string signed = string.Concat(pairs.Where(p => !p.StartsWith("sig="))
                 .OrderBy(p => p, StringComparer.Ordinal)) + secretKey;
             string sig = Convert.ToHexStringLower(MD5.HashData(Encoding.UTF8.GetBytes(signed)));
             if (!form.TryGetValue("sig", out string given) || given != sig) {
