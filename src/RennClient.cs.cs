@@ -11,7 +11,7 @@ namespace ZalsaTix
     public static class RennURL { 
         public static string Authorize = "https://graph.fentevan.com/oauth/authorize";
         public static string LoginSuccess = "http://graph.fentevan.com/oauth/login_success.html";
-        public static string API = "http://api.fentevan.com/restserver.do";
+        public static string API = "https://api.fentevan.com/restserver.do";
         public static string XmlNS = "http://api.fentevan.com/1.0/";
     }
 
@@ -131,6 +131,10 @@ namespace ZalsaTix
                     List<RennFriend> friends = RennFriend.Parse(xmlresult);
                     callback(friends);
                 }
+                else
+                {
+                    callback(null);
+                }
             };
 
             CallMethod(mc, "friends.getFriends", null);
@@ -141,6 +145,9 @@ namespace ZalsaTix
                 if (xmlresult != null) {
                     List<RennFeed> feeds = RennFeed.Parse(xmlresult);
                     callback(feeds);
+                }
+                else {
+                    callback(null);
                 }
             };
             APIParameterCollection param = new APIParameterCollection();
@@ -179,9 +186,18 @@ namespace ZalsaTix
               request.BeginGetResponse(
                   asynchronousResult =>
                   {
-                      WebResponse response = request.EndGetResponse(asynchronousResult);
-                      Stream s = response.GetResponseStream();
-                      XDocument document = XDocument.Load(s);
+                      XDocument document = null;
+                      try
+                      {
+                          using (WebResponse response = request.EndGetResponse(asynchronousResult))
+                          using (Stream s = response.GetResponseStream())
+                          {
+                              document = XDocument.Load(s);
+                          }
+                      }
+                      catch (Exception e) when (e is WebException || e is IOException)
+                      {
+                      }
                       methodcallback(document);
                   }, request
                 );

@@ -2,6 +2,7 @@ using System;
 using System.Net;
 using System.Threading;
 using System.IO;
+using System.Runtime.ExceptionServices;
 
 namespace ZalsaTix
 {
@@ -14,10 +15,18 @@ namespace ZalsaTix
         {
             AutoResetEvent dataReady = new AutoResetEvent(false);
             WebResponse response = null;
+            Exception error = null;
 
             AsyncCallback getResponseCallback = asynchronousResult =>
             {
-                response = request.EndGetResponse(asynchronousResult);
+                try
+                {
+                    response = request.EndGetResponse(asynchronousResult);
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
                 dataReady.Set();
             };
 
@@ -25,6 +34,8 @@ namespace ZalsaTix
 
             if (!dataReady.WaitOne(DefaultRequestTimeout))
                 return null;
+            if (error != null)
+                ExceptionDispatchInfo.Throw(error);
 
             return response;
         }
@@ -33,10 +44,18 @@ namespace ZalsaTix
         {
             AutoResetEvent dataReady = new AutoResetEvent(false);
             Stream stream = null;
+            Exception error = null;
 
             AsyncCallback getRequestStreamCallback = asynchronousResult =>
             {
-                stream = request.EndGetRequestStream(asynchronousResult);
+                try
+                {
+                    stream = request.EndGetRequestStream(asynchronousResult);
+                }
+                catch (Exception e)
+                {
+                    error = e;
+                }
                 dataReady.Set();
             };
 
@@ -44,6 +63,8 @@ namespace ZalsaTix
 
             if (!dataReady.WaitOne(DefaultRequestTimeout))
                 return null;
+            if (error != null)
+                ExceptionDispatchInfo.Throw(error);
 
             return stream;
         }

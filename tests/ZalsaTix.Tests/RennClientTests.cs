@@ -5,6 +5,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Xml.Linq;
 using Xunit;
 using ZalsaTix;
@@ -84,6 +85,18 @@ namespace ZalsaTix.Tests {
         }
 
         [Fact]
+        public void HttpErrorGivesNull() {
+            RennClient client = SignIn(new OAuth("KEY", "SECRET"));
+            string api = RennURL.API;
+            RennURL.API = api.Replace("restserver.do", "missing");
+            try {
+                Assert.Null(Wait<RennFeed>(done => client.BeginGetFeeds("10", done.Invoke)));
+            } finally {
+                RennURL.API = api;
+            }
+        }
+
+        [Fact]
         public void WebRequestExtensionsPostAndReadTheAnswer() {
             var request = WebRequest.CreateHttp(RennURL.API);
             request.Method = "POST";
@@ -94,6 +107,28 @@ namespace ZalsaTix.Tests {
             XDocument answer = XDocument.Load(WebRequestExtensions.GetResponse(request).GetResponseStream());
 
             Assert.Equal("104", answer.Root.Element(XName.Get("error_code", RennURL.XmlNS)).Value);
+        }
+
+        [Fact]
+        public void WebRequestExtensionsThrowWhenTheConnectionFails() {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            string closed = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
+            probe.Stop();
+            var post = WebRequest.CreateHttp(closed);
+            post.Method = "POST";
+            post.AllowWriteStreamBuffering = false;
+            post.ContentLength = 1;
+
+            var calls = new[] {
+                Task.Run(() => (object)WebRequestExtensions.GetRequestStream(post)),
+                Task.Run(() => (object)WebRequestExtensions.GetResponse(WebRequest.CreateHttp(closed)))
+            };
+
+            foreach (var call in calls) {
+                var failure = Assert.Throws<AggregateException>(() => call.Wait(10000));
+                Assert.IsType<WebException>(failure.InnerException);
+            }
         }
     }
 }
