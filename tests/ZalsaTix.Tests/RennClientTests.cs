@@ -15,13 +15,19 @@ namespace ZalsaTix.Tests {
     // Against the stand-in server on a free port of 127.0.0.1, serving stubs/ApiServer/data.xml.
     public class RennClientTests {
         static RennClientTests() {
+            string baseURL = FreeBaseURL();
+            new ApiServer(baseURL, "data.xml", "KEY", "SECRET").Start();
+            RennURL.Authorize = baseURL + "oauth/authorize";
+            RennURL.API = baseURL + "restserver.do";
+        }
+
+        // A base URL on 127.0.0.1 at a port that nothing listens on.
+        static string FreeBaseURL() {
             var probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             string baseURL = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
             probe.Stop();
-            new ApiServer(baseURL, "data.xml", "KEY", "SECRET").Start();
-            RennURL.Authorize = baseURL + "oauth/authorize";
-            RennURL.API = baseURL + "restserver.do";
+            return baseURL;
         }
 
         // The phone browser's part: opens the sign-in page and hands its redirect to ParseToken.
@@ -111,10 +117,7 @@ namespace ZalsaTix.Tests {
 
         [Fact]
         public void WebRequestExtensionsThrowWhenTheConnectionFails() {
-            var probe = new TcpListener(IPAddress.Loopback, 0);
-            probe.Start();
-            string closed = "http://127.0.0.1:" + ((IPEndPoint)probe.LocalEndpoint).Port + "/";
-            probe.Stop();
+            string closed = FreeBaseURL();
             var post = WebRequest.CreateHttp(closed);
             post.Method = "POST";
             post.AllowWriteStreamBuffering = false;
