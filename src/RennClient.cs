@@ -115,7 +115,7 @@ namespace ZalsaTix
     {
         public OAuth token { get; protected set; }
 
-        public delegate void MethodCallback(XDocument ar);
+        public delegate void MethodCallback(XDocument document);
 
         public RennClient(OAuth oAuth)
         {
