@@ -18,13 +18,10 @@ namespace ZalsaTix
     public class APIParameterCollection : List<APIParameter>
     {
         public string Join(string separator) {
-            var temp = this.Select(p => p.ToString()).OrderBy(s=>s);
-            string joint = String.Join(separator, temp);
-            return joint;
+            return String.Join(separator, this.Select(p => p.ToString()).OrderBy(s=>s));
         }
         public void Add(string name, string value) {
-            APIParameter p = new APIParameter(name, value);
-            this.Add(p);
+            this.Add(new APIParameter(name, value));
         }
     }
 
@@ -77,10 +74,8 @@ namespace ZalsaTix
 
         public static List<RennFeed> Parse(XDocument data)
         {
-            var items = from item in data.Descendants(XName.Get("feed_post", RennURL.XmlNS))
-                        select item;
             List<RennFeed> l = new List<RennFeed>();
-            foreach (var item in items)
+            foreach (var item in data.Descendants(XName.Get("feed_post", RennURL.XmlNS)))
             {
                 RennFeed f = new RennFeed();
                 f.PostID = item.Element(XName.Get("post_id", RennURL.XmlNS)).Value;
@@ -207,9 +202,7 @@ namespace ZalsaTix
 
         protected string CalSig(APIParameterCollection paras)
         {
-            string temp = paras.Join("");
-            temp += token.SecretKey;
-            return MD5Core.GetHashString(temp);
+            return MD5Core.GetHashString(paras.Join("") + token.SecretKey);
         }
     }
 }
